@@ -36,7 +36,7 @@ namespace FenreNo.Rhino
             }
         }
 
-        internal static IReadOnlyList<(string Code, string DisplayName)> LanguageOptions
+        internal static IReadOnlyList<(string Code, string Label)> LanguageOptions
         {
             get
             {
