@@ -45,7 +45,7 @@ namespace Rhino.PlugIns
 
         /// <summary>A small file under the user's application data folder, one "key=value" a line.</summary>
         private string SettingsPath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RhinoHost", GetType().Assembly.GetName().Name + ".settings");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "RhinoHost", GetType().Assembly.GetName().Name + ".settings");
 
         /// <summary>Read back from the settings file on first use, so saved values survive a restart.</summary>
         public PersistentSettings Settings
