@@ -12,7 +12,7 @@ public struct Point3d
     public double X, Y, Z;
     public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
     public static Point3d Origin => new(0, 0, 0);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0:0.###},{1:0.###},{2:0.###}", X + 0.0, Y + 0.0, Z + 0.0);
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0:0.###},{1:0.###},{2:0.###}", Math.Round(X, 3) + 0.0, Math.Round(Y, 3) + 0.0, Math.Round(Z, 3) + 0.0);
 }
 
 public struct Vector3d

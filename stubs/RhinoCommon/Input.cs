@@ -57,7 +57,7 @@ namespace Rhino.Input.Custom
                 _picked = _picked.Concat(allowed.Where(o => o.Attributes.GroupIndices.Intersect(
                     _picked.SelectMany(p => p.Attributes.GroupIndices)).Any())).Distinct().ToList();
             if (maximumNumber > 0) _picked = _picked.Take(maximumNumber).ToList();
-            if (_picked.Count < minimumNumber || _picked.Count == 0)
+            if (_picked.Count < minimumNumber)
             {
                 _picked.Clear();
                 Outcome = Result.Cancel;
