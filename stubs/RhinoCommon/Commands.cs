@@ -9,7 +9,7 @@ namespace Rhino.Commands
 {
     public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
 
-    public enum RunMode { Interactive = 0, Scripted = 1 }
+    public enum RunMode { Interactive = 0 }
 
     public abstract class Command
     {
@@ -35,7 +35,7 @@ namespace Rhino
 
 namespace Rhino.PlugIns
 {
-    public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2 }
+    public enum PlugInLoadTime { AtStartup = 1, WhenNeeded = 2 }
 
     public abstract class PlugIn
     {

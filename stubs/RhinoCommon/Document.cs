@@ -64,16 +64,13 @@ namespace Rhino.DocObjects
     [Flags]
     public enum ObjectType : uint
     {
-        None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Annotation = 0x200,
+        None = 0, Curve = 4, Brep = 0x10, Mesh = 0x20, Annotation = 0x200,
         Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF,
     }
 
-    public enum TextJustification { None = 0, Left = 1, Center = 2, Right = 4, Bottom = 65536, Middle = 131072, Top = 262144, BottomLeft = 65537, MiddleCenter = 131074 }
+    public enum TextJustification { None = 0, MiddleCenter = 131074 }
 
-    public class DimensionStyle
-    {
-        public string Name { get; set; } = "Default";
-    }
+    public class DimensionStyle { }
 
     public class Layer
     {

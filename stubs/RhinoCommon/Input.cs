@@ -10,7 +10,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Input
 {
-    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Point = 6, Object = 12 }
+    public enum GetResult { Cancel = 1, Nothing = 2, Point = 6, Object = 12 }
 }
 
 namespace Rhino.Input.Custom
