@@ -55,8 +55,8 @@ namespace Rhino.PlugIns
                 if (_settings is not null) return _settings;
                 _settings = new PersistentSettings();
                 if (File.Exists(SettingsPath))
-                    foreach (var line in File.ReadAllLines(SettingsPath).Where(l => l.Contains('=')))
-                        _settings.SetString(line[..line.IndexOf('=')], line[(line.IndexOf('=') + 1)..]);
+                    foreach (var pair in File.ReadAllLines(SettingsPath).Select(l => l.Split('=', 2)).Where(p => p.Length == 2))
+                        _settings.SetString(pair[0], pair[1]);
                 return _settings;
             }
         }

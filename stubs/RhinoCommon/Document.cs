@@ -50,7 +50,7 @@ namespace Rhino
 
         public RhinoDoc()
         {
-                        Groups = new GroupTable(this);
+            Groups = new GroupTable(this);
             Views = new ViewTable(this);
         }
 

@@ -74,7 +74,7 @@ public struct Transform
     {
         var t = Identity();
         for (int i = 0; i < 3; i++) t._m[i, i] = factor;
-        return Translation(center.X, center.Y, center.Z) * t * Translation(-center.X, -center.Y, -center.Z);
+        return AboutCenter(t, center);
     }
 
     /// <summary>Right-handed rotation by angle radians about an axis through center.</summary>
@@ -87,8 +87,12 @@ public struct Transform
         t._m[0, 0] = c + x * x * k; t._m[0, 1] = x * y * k - z * s; t._m[0, 2] = x * z * k + y * s;
         t._m[1, 0] = y * x * k + z * s; t._m[1, 1] = c + y * y * k; t._m[1, 2] = y * z * k - x * s;
         t._m[2, 0] = z * x * k - y * s; t._m[2, 1] = z * y * k + x * s; t._m[2, 2] = c + z * z * k;
-        return Translation(center.X, center.Y, center.Z) * t * Translation(-center.X, -center.Y, -center.Z);
+        return AboutCenter(t, center);
     }
+
+    /// <summary>The same transform with the centre, not the world origin, held still.</summary>
+    private static Transform AboutCenter(Transform t, Point3d center) =>
+        Translation(center.X, center.Y, center.Z) * t * Translation(-center.X, -center.Y, -center.Z);
 
     public static Transform operator *(Transform a, Transform b)
     {
