@@ -80,6 +80,7 @@ internal static class ConsoleDialog
 
     private static bool Apply(Control control, string? value)
     {
+        if (!control.Enabled) return false;
         switch (control, value)
         {
             case (Button or LinkButton, null):

@@ -88,11 +88,12 @@ public class HostTests : IDisposable
     [Fact]
     public void APrinterPresetLocksTheBedSizeThatTheLayoutUses()
     {
-        var output = Run("FenreNo\n8=prusa-mk4\n8=0\n8=prusa-mk4\n29\nall\n1000,0\nList\n");
+        var output = Run("FenreNo\n8=prusa-mk4\n8=0\n8=prusa-mk4\n10=100\n29\nall\n1000,0\nList\n");
 
         Assert.Contains(" 10. stepper 250 (locked)", output);
         Assert.Contains(" 12. stepper 210 (locked)", output);
         Assert.Contains(" 10. stepper 250\n", output);
+        Assert.Contains("Control 10 does not take that", output);
         Assert.Contains("3 parts placed on 1 bed(s) of 250 x 210", output);
         Assert.Equal(new[] { 1000.0, 0, 0, 1250, 210, 0 }, Listed(output).Single(o => o.Layer == "FenreNo::Beds").Box);
     }
