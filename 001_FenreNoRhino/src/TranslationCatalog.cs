@@ -38,6 +38,7 @@ public sealed class TranslationCatalog
             return baseLanguage;
         var lowered = trimmed.ToLowerInvariant();
         if (lowered.StartsWith("zh-cn", StringComparison.Ordinal) ||
+            lowered.StartsWith("zh_cn", StringComparison.Ordinal) ||
             lowered.StartsWith("zh-hans", StringComparison.Ordinal) ||
             lowered.StartsWith("zh_hans", StringComparison.Ordinal))
             return "zh-CN";

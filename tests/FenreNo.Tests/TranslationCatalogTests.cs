@@ -19,6 +19,7 @@ public class TranslationCatalogTests
     [InlineData("ES", "es")]
     [InlineData("ja_JP", "ja")]
     [InlineData("zh-Hans-CN", "zh-CN")]
+    [InlineData("zh_CN", "zh-CN")]
     [InlineData("zh-TW", "en")]
     [InlineData("fr", "en")]
     [InlineData(" ", "en")]
