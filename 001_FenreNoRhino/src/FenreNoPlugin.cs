@@ -233,7 +233,7 @@ namespace FenreNo.Rhino
             {
                 var o = go.Object(i).Object();
                 string? key = GetMatchKey(o?.Attributes);
-                string? number = o?.Attributes.GetUserString("fenteno_part_id");
+                string? number = o?.Attributes.GetUserString(LayoutCommand.PartIdKey);
                 // Only the first selected object of each pair adds a pair, so a pair selected
                 // twice gets one color and is counted once.
                 if (!string.IsNullOrWhiteSpace(key) && !string.IsNullOrWhiteSpace(number) && seenPairs.Add(key!))
@@ -258,10 +258,10 @@ namespace FenreNo.Rhino
             foreach (var obj in doc.Objects)
             {
                 string? key = GetMatchKey(obj.Attributes);
-                string? partId = obj.Attributes.GetUserString("fenteno_part_id");
+                string? partId = obj.Attributes.GetUserString(LayoutCommand.PartIdKey);
                 if (key is null || partId is null || !pairColors.TryGetValue(key, out Color color))
                     continue;
-                var role = obj.Attributes.GetUserString("fenteno_role");
+                var role = obj.Attributes.GetUserString(LayoutCommand.RoleKey);
                 // Objects with no role are counted as placed; any other role is left out of the
                 // highlight.
                 if (role == "source") sources++;
@@ -308,8 +308,8 @@ namespace FenreNo.Rhino
             attributes is null
                 ? null
                 : MatchKey(
-                    attributes.GetUserString("fenteno_pair_id"),
-                    attributes.GetUserString("fenteno_part_id"));
+                    attributes.GetUserString(LayoutCommand.PairKey),
+                    attributes.GetUserString(LayoutCommand.PartIdKey));
 
         /// <summary>
         /// A pair id takes precedence; the part id is only a fallback. The prefixes keep a pair id

@@ -17,7 +17,7 @@ namespace FenreNo.Rhino;
 
 public class LayoutCommand : Command
 {
-    public const string UserTextKey = "fenteno_part_id";
+    public const string PartIdKey = "fenteno_part_id";
     public const string RoleKey = "fenteno_role";
     public const string PairKey = "fenteno_pair_id";
     private const string LayerParent = "FenreNo";
@@ -128,7 +128,7 @@ public class LayoutCommand : Command
             // The result is in world coordinates, shifted by the picked origin. Placements holds
             // only the parts that fit on a bed.
             var wl = RalnoRix.Core.Layout.WorldLayout(layout,
-                100.0, originWorld.X, originWorld.Y);
+                RalnoRix.Core.Layout.DefaultBedGap, originWorld.X, originWorld.Y);
             double packingSec = sw.Elapsed.TotalSeconds - orientationSec;
 
             Bake(doc, geoms, sources, footprints, wl, factor, s, skippedIds);
@@ -217,7 +217,7 @@ public class LayoutCommand : Command
             if (srcObject is not null)
             {
                 // This writes onto the user's own selected object, with the part index as its ID.
-                srcObject.Attributes.SetUserString(UserTextKey, i.ToString());
+                srcObject.Attributes.SetUserString(PartIdKey, i.ToString());
                 srcObject.Attributes.SetUserString(RoleKey, "source");
                 srcObject.Attributes.SetUserString(PairKey, pairIds[i]);
                 srcObject.CommitChanges();
@@ -247,7 +247,7 @@ public class LayoutCommand : Command
             dup.Transform(transform);
 
             var partAttrs = new ObjectAttributes { LayerIndex = partsIdx };
-            partAttrs.SetUserString(UserTextKey, i.ToString());
+            partAttrs.SetUserString(PartIdKey, i.ToString());
             partAttrs.SetUserString(RoleKey, "placed");
             partAttrs.SetUserString(PairKey, pairIds[i]);
             var placedId = doc.Objects.Add(dup, partAttrs);
@@ -282,7 +282,7 @@ public class LayoutCommand : Command
         var plane = new Plane(new Point3d(cx, cy, z), Vector3d.ZAxis);
         var labelAttrs = new ObjectAttributes { LayerIndex = layerIdx };
         if (partId is not null)
-            labelAttrs.SetUserString(UserTextKey, partId.Value.ToString());
+            labelAttrs.SetUserString(PartIdKey, partId.Value.ToString());
         if (role is not null)
             labelAttrs.SetUserString(RoleKey, role + "_label");
         if (pairId is not null)
