@@ -71,11 +71,7 @@ namespace FenreNo.Rhino
         {
             _languageDd = new DropDown();
             foreach (var option in AppLocale.LanguageOptions)
-            {
-                var code = option.Code;
-                var label = option.Label;
-                _languageDd.Items.Add(new ListItem { Key = code, Text = label });
-            }
+                _languageDd.Items.Add(new ListItem { Key = option.Code, Text = option.Label });
             // The current language may match no item, leaving the dropdown with nothing selected
             // until ApplyLanguage runs.
             for (int i = 0; i < _languageDd.Items.Count; i++)
