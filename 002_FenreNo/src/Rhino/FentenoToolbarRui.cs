@@ -404,8 +404,8 @@ internal static class FentenoToolbarRui
     /// </summary>
     private static int ChooseIconIndex(IEnumerable<XElement> sections)
     {
+        var otherIndices = new HashSet<int>();
         var ownIndices = new HashSet<int>();
-        var fentenoIndices = new HashSet<int>();
         foreach (var section in sections)
         {
             foreach (var item in section.Elements("bitmap_item"))
@@ -416,11 +416,11 @@ internal static class FentenoToolbarRui
                 }
                 if (GuidEquals((string?)item.Attribute("guid"), BitmapGuid))
                 {
-                    fentenoIndices.Add(index);
+                    ownIndices.Add(index);
                 }
                 else
                 {
-                    ownIndices.Add(index);
+                    otherIndices.Add(index);
                 }
             }
         }
@@ -428,11 +428,11 @@ internal static class FentenoToolbarRui
         // The existing index is reused only when exactly one distinct index is present and no
         // other bitmap_item uses it. Otherwise the icon goes after the highest other index, e.g.
         // others at 0, 1 and 4 give 5. Missing or negative indices are ignored.
-        if (fentenoIndices.Count == 1 && !ownIndices.Contains(fentenoIndices.Single()))
+        if (ownIndices.Count == 1 && !otherIndices.Contains(ownIndices.Single()))
         {
-            return fentenoIndices.Single();
+            return ownIndices.Single();
         }
-        return ownIndices.Count == 0 ? 0 : ownIndices.Max() + 1;
+        return otherIndices.Count == 0 ? 0 : otherIndices.Max() + 1;
     }
 
     private static bool EnsureBitmapItem(XElement section, int iconIndex)
@@ -487,7 +487,6 @@ internal static class FentenoToolbarRui
             throw new InvalidDataException(
                 $"{size}px RUI 아이콘 띠 크기가 잘못되었습니다: {current.Width}x{current.Height}");
         }
-        var currentStrip = current;
 
         // The strip holds square tiles side by side, and tile n spans x from n*size to (n+1)*size.
         // At 24px with iconIndex 3, the required width is 96, and a 72px strip grows to 96 with
@@ -495,23 +494,23 @@ internal static class FentenoToolbarRui
         var requiredWidth = (iconIndex + 1) * size;
         // Returning false here leaves the Base64 text untouched when the tile already holds these
         // exact pixels, so an unchanged file is not rewritten.
-        if (currentStrip.Width >= requiredWidth &&
-            TileEquals(currentStrip, icon, iconIndex * size))
+        if (current.Width >= requiredWidth &&
+            TileEquals(current, icon, iconIndex * size))
         {
             return false;
         }
 
         using var strip = new Bitmap(
-            Math.Max(currentStrip.Width, requiredWidth),
+            Math.Max(current.Width, requiredWidth),
             size,
             PixelFormat.Format32bppArgb);
         // The old strip is copied first and the icon second, so only the own tile is overwritten.
         // Columns added past the old width stay transparent except for the icon.
-        CopyPixels(currentStrip, strip, 0);
+        CopyPixels(current, strip, 0);
         CopyPixels(icon, strip, iconIndex * size);
         // Every pixel of the old strip outside the own tile must come through unchanged. Only the
         // old width is checked, because columns added by growing the strip had no prior content.
-        if (!PixelsOutsideOwnTileEqual(currentStrip, strip, iconIndex * size, size))
+        if (!PixelsOutsideOwnTileEqual(current, strip, iconIndex * size, size))
         {
             throw new InvalidDataException($"{size}px 서버 FENTENO 아이콘 픽셀 보존에 실패했습니다.");
         }
