@@ -12,7 +12,7 @@ public static class Packer
 {
     private const double Eps = 1e-9;
 
-    private readonly record struct Orientation2(double W, double H, bool Rotated);
+    private readonly record struct PartOrientation(double W, double H, bool Rotated);
 
     private static void Validate(
         IReadOnlyList<PartRect> parts, double bedWidth, double bedHeight,
@@ -53,7 +53,7 @@ public static class Packer
 
     /// <summary>사용 가능한 방향 중 가장 좋은 자리를 고른다.</summary>
     private static bool TryPlace(
-        MaxRectsBin bin, List<Orientation2> orientations,
+        MaxRectsBin bin, List<PartOrientation> orientations,
         out double x, out double y, out double w, out double h, out bool rot)
     {
         var found = false;
@@ -123,7 +123,7 @@ public static class Packer
             var w = p.Width + spacing;
             var h = p.Height + spacing;
 
-            var orients = new List<Orientation2> { new(w, h, false) };
+            var orients = new List<PartOrientation> { new(w, h, false) };
             // Square parts skip the rotated copy because it would give the same fit.
             if (allowRotation && Math.Abs(p.Width - p.Height) > Eps)
             {
