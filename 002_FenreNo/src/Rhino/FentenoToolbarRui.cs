@@ -219,17 +219,17 @@ internal static class FentenoToolbarRui
         if (repairLegacyV121 &&
             IsLegacyV121Overwrite(toolbar, macros, sections.Values))
         {
-            var lifecycleMacro = FindByGuid(
+            var thirdMacro = FindByGuid(
                 macros.Elements("macro_item"),
                 ServerThirdMacroGuid);
-            changed |= SetLocalizedValue(lifecycleMacro, "text", "FENTENO Studio");
+            changed |= SetLocalizedValue(thirdMacro, "text", "FENTENO Studio");
             changed |= SetLocalizedValue(
-                lifecycleMacro,
+                thirdMacro,
                 "tooltip",
                 "Open FENTENO Studio");
-            changed |= SetLocalizedValue(lifecycleMacro, "button_text", "FENTENO");
-            changed |= SetLocalizedValue(lifecycleMacro, "menu_text", "FENTENO");
-            changed |= SetDirectValue(lifecycleMacro, "script", "! _FENTENOOpen");
+            changed |= SetLocalizedValue(thirdMacro, "button_text", "FENTENO");
+            changed |= SetLocalizedValue(thirdMacro, "menu_text", "FENTENO");
+            changed |= SetDirectValue(thirdMacro, "script", "! _FENTENOOpen");
             legacyRepairedV121 = true;
         }
 
